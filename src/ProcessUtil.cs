@@ -63,6 +63,12 @@ namespace Torritix.Services.PHome.Common
         public static extern bool CreateProcessAsUser(IntPtr hToken, string lpApplicationName, string lpCommandLine, ref SECURITY_ATTRIBUTES lpProcessAttributes, ref SECURITY_ATTRIBUTES lpThreadAttributes, bool bInheritHandle, int dwCreationFlags, IntPtr lpEnvrionment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, ref PROCESS_INFORMATION lpProcessInformation);
 
         /// <summary>
+        /// Releases a token, process or thread handle.
+        /// </summary>
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
+        /// <summary>
         /// The member order must match the native enumeration, in which WTSActive is 0.
         /// </summary>
         public enum WTS_CONNECTSTATE_CLASS { WTSActive, WTSConnected, WTSConnectQuery, WTSShadow, WTSDisconnected, WTSIdle, WTSListen, WTSReset, WTSDown, WTSInit };
@@ -142,6 +148,7 @@ namespace Torritix.Services.PHome.Common
             public Int32 dwX;
             public Int32 dwY;
             public Int32 dwXSize;
+            public Int32 dwYSize;
             public Int32 dwXCountChars;
             public Int32 dwYCountChars;
             public Int32 dwFillAttribute;
@@ -195,6 +202,7 @@ namespace Torritix.Services.PHome.Common
                 SECURITY_ATTRIBUTES args = new SECURITY_ATTRIBUTES();
                 PROCESS_INFORMATION processInformation = new PROCESS_INFORMATION();
                 STARTUPINFO startInfo = new STARTUPINFO();
+                startInfo.cb = Marshal.SizeOf(startInfo);
 
                 List<UInt32> AdminSessions = ListSessions();
 
@@ -218,12 +226,16 @@ namespace Torritix.Services.PHome.Common
                             if (CreateProcessAsUser(hPrimaryToken, appPath, String.Empty, ref args, ref args, false, 0, IntPtr.Zero, currentDirectory, ref startInfo, ref processInformation))
                             {
                                 log.LogEvent(typeof(ProcessUtil).Name, LogLevel.Debug, "Successfully Created Process for user having session id :" + entry);
+                                CloseHandle(processInformation.hProcess);
+                                CloseHandle(processInformation.hThread);
+                                CloseHandle(hPrimaryToken);
 
                                 return true;
                             }
                             else
                             {
                                 log.LogEvent(typeof(ProcessUtil).Name, LogLevel.Debug, "Could not Create Process for user having session id :" + entry);
+                                CloseHandle(hPrimaryToken);
                             }
                         }
                         log.LogEvent(typeof(ProcessUtil).Name, LogLevel.Debug, "Could not get Session Token for user having session id :" + entry);

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace Torritix.Services.PHome.Common.Tests
@@ -19,6 +21,13 @@ namespace Torritix.Services.PHome.Common.Tests
             string log = File.ReadAllText("PHome.log");
             Assert.Contains("Error ProcessUtil: Some exception in createProcess() method :", log);
             Assert.Contains("wtsapi32", log);
+        }
+
+        [Fact]
+        public void StartupInfo_MatchesTheNativeLayout()
+        {
+            Assert.Equal(IntPtr.Size == 8 ? 104 : 68, Marshal.SizeOf<ProcessUtil.STARTUPINFO>());
+            Assert.Equal(IntPtr.Size == 8 ? 64 : 48, (int)Marshal.OffsetOf<ProcessUtil.STARTUPINFO>("wShowWindow"));
         }
     }
 }
