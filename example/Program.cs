@@ -8,7 +8,7 @@ using Torritix.Services.PHome.SharedLibrary;
 namespace Torritix.Services.PHome.Example
 {
     /// <summary>
-    /// Calls each job of the library once on the command line's arguments and prints its result.
+    /// Calls each helper of the library once on the command line's arguments and prints its result.
     /// </summary>
     public static class Program
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Torritix.Services.PHome.Common.Tests
 {
     /// <summary>
-    /// Job 1: one alert per device tag.
+    /// AlertComparer: one alert per device tag.
     /// </summary>
     public class AlertComparerTests
     {

@@ -5,8 +5,8 @@ using Xunit;
 namespace Torritix.Services.PHome.Common.Tests
 {
     /// <summary>
-    /// Job 4: uploads through the rundll32 stand-in, linked into a folder of the test's own that
-    /// is the current directory, with UPLOAD_DIR as the upload server.
+    /// FileUploader: uploads through the rundll32 stand-in, linked into a folder of the test's own
+    /// that is the current directory, with UPLOAD_DIR as the upload server.
     /// </summary>
     [Collection("PHome.log")]
     public class FileUploaderTests : IDisposable

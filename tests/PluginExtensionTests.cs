@@ -4,7 +4,7 @@ using Xunit;
 namespace Torritix.Services.PHome.Common.Tests
 {
     /// <summary>
-    /// Jobs 2 and 3: secrets in a SecureString, and the culture for date formatting.
+    /// PluginExtension: secrets in a SecureString, and the culture for date formatting.
     /// </summary>
     public class PluginExtensionTests
     {

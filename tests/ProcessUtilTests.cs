@@ -6,7 +6,7 @@ using Xunit;
 namespace Torritix.Services.PHome.Common.Tests
 {
     /// <summary>
-    /// Jobs 5 and 6: here the Windows session APIs are missing, so the launch fails and is logged.
+    /// ProcessUtil: here the Windows session APIs are missing, so the launch fails and is logged.
     /// </summary>
     [Collection("PHome.log")]
     public class ProcessUtilTests
