@@ -215,11 +215,9 @@ namespace Torritix.Services.PHome.Common
                         if (argsToInputStream != null && argsToInputStream.Length > 0)
                         {
                             var stdIn = process.StandardInput;
-                            for (int i = 0; i < argsToInputStream.Length;)
+                            foreach (string argToInputStream in argsToInputStream)
                             {
-                                var argToInputStream = argsToInputStream[i];
                                 stdIn.WriteLine(argToInputStream);
-                                i++;
                             }
                             stdIn.Close();
                         }
@@ -255,8 +253,7 @@ namespace Torritix.Services.PHome.Common
 
         private static char GetDirectorySeparator()
         {
-            char chDir = Path.DirectorySeparatorChar;
-            return chDir;
+            return Path.DirectorySeparatorChar;
         }
 
         private static bool IsDirectorySeparator(char aChar)

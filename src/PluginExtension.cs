@@ -59,12 +59,10 @@ namespace Torritix.Services.PHome.Common
         /// <returns>en-US if it's not a supported language.</returns>
         public static System.Globalization.CultureInfo GetCultureForDateFormatting(this System.Globalization.CultureInfo cultureInfo)
         {
-            var tempCulture = cultureInfo;
-
             // The match is exact and case-sensitive. "en-GB", neutral "en" and the invariant
             // culture, whose Name is empty, all fall back to en-US.
-            if (string.IsNullOrEmpty(tempCulture.Name)
-                || !SupportedCultures.Contains(tempCulture.Name))
+            if (string.IsNullOrEmpty(cultureInfo.Name)
+                || !SupportedCultures.Contains(cultureInfo.Name))
             {
                 // Each call builds a new specific culture, so date patterns are fully defined for
                 // formatting.
@@ -72,7 +70,7 @@ namespace Torritix.Services.PHome.Common
             }
 
             // Supported cultures are returned as the same instance that was passed in.
-            return tempCulture;
+            return cultureInfo;
         }
     }
 }

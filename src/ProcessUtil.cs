@@ -179,9 +179,7 @@ namespace Torritix.Services.PHome.Common
         /// </summary>
         public static IntPtr OpenServer(String name)
         {
-            IntPtr server = WTSOpenServer(name);
-
-            return server;
+            return WTSOpenServer(name);
         }
 
         public static void CloseServer(IntPtr serverHandle)
