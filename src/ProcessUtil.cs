@@ -60,7 +60,7 @@ namespace Torritix.Services.PHome.Common
         /// page may not survive.
         /// </summary>
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Ansi, EntryPoint = "CreateProcessAsUser", CallingConvention = CallingConvention.StdCall)]
-        public static extern bool CreateProcessAsUser(IntPtr hToken, string lpApplicationName, string lpCommandLine, ref SECURITY_ATTRIBUTES lpProcessAttributes, ref SECURITY_ATTRIBUTES lpThreadAttributes, bool bInheritHandle, int dwCreationFlags, IntPtr lpEnvrionment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, ref PROCESS_INFORMATION lpProcessInformation);
+        public static extern bool CreateProcessAsUser(IntPtr hToken, string lpApplicationName, string lpCommandLine, ref SECURITY_ATTRIBUTES lpProcessAttributes, ref SECURITY_ATTRIBUTES lpThreadAttributes, bool bInheritHandle, int dwCreationFlags, IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, ref PROCESS_INFORMATION lpProcessInformation);
 
         /// <summary>
         /// Releases a token, process or thread handle.
@@ -197,7 +197,7 @@ namespace Torritix.Services.PHome.Common
             {
 
                 IntPtr hPrimaryToken = IntPtr.Zero;
-                SECURITY_ATTRIBUTES args = new SECURITY_ATTRIBUTES();
+                SECURITY_ATTRIBUTES securityAttributes = new SECURITY_ATTRIBUTES();
                 PROCESS_INFORMATION processInformation = new PROCESS_INFORMATION();
                 STARTUPINFO startInfo = new STARTUPINFO();
                 startInfo.cb = Marshal.SizeOf(startInfo);
@@ -221,7 +221,7 @@ namespace Torritix.Services.PHome.Common
 
                             // The command line is empty, no environment block is passed and the
                             // creation flags are 0.
-                            if (CreateProcessAsUser(hPrimaryToken, appPath, String.Empty, ref args, ref args, false, 0, IntPtr.Zero, currentDirectory, ref startInfo, ref processInformation))
+                            if (CreateProcessAsUser(hPrimaryToken, appPath, String.Empty, ref securityAttributes, ref securityAttributes, false, 0, IntPtr.Zero, currentDirectory, ref startInfo, ref processInformation))
                             {
                                 log.LogEvent(typeof(ProcessUtil).Name, LogLevel.Debug, "Successfully Created Process for user having session id :" + entry);
                                 CloseHandle(processInformation.hProcess);
@@ -262,8 +262,8 @@ namespace Torritix.Services.PHome.Common
         private static string GetGroupNameFromSID(string groupsid)
         {
             SecurityIdentifier sid = new SecurityIdentifier(groupsid);
-            NTAccount nt2 = (NTAccount)sid.Translate(typeof(NTAccount));
-            string[] result = nt2.ToString().Split('\\');
+            NTAccount account = (NTAccount)sid.Translate(typeof(NTAccount));
+            string[] result = account.ToString().Split('\\');
             return result[1];
         }
 
